@@ -153,8 +153,7 @@ namespace ValheimTraditionalChinese
         public static string TranslateLiteral(string text) { return UseTraditional ? TranslationData.Literal(text) : text; }
         private void InstallLiteralPatches()
         {
-            var lines = File.ReadAllLines(Path.Combine(dataDirectory, "patches.tsv"));
-            foreach (var group in lines.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Split('\t')).GroupBy(x => x[0]))
+            foreach (var group in File.ReadAllLines(Path.Combine(dataDirectory, "patches.tsv")).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Split('\t')).GroupBy(x => x[0]))
             {
                 var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => !a.IsDynamic && Path.GetFileName(a.Location).Equals(group.Key, StringComparison.OrdinalIgnoreCase));
                 if (assembly == null) continue;
